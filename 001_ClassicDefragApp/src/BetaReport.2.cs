@@ -97,7 +97,7 @@ internal static class BetaReportFormat
         text.AppendLine("\n" + heading + " SNAPSHOT");
         if (snapshot is null) { text.AppendLine("No snapshot received."); return; }
         Row(text, "Captured", snapshot.CapturedAt.ToString("O"));
-        if (snapshot.Media?.Kind == MediaKind.Solid)
+        if (snapshot.Media?.Kind == MediaKind.Ssd)
         {
             Row(text, "SSD map interpretation", "Logical allocation, not physical flash locations. Colors show proportions within each block. File fragmentation is not a health or speed score.");
             Row(text, "SSD maintenance", "TRIM reports unused space without rearranging files. An unchanged map does not establish maintenance failure.");

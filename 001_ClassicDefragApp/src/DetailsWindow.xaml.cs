@@ -74,7 +74,7 @@ public partial class DetailsWindow : Window
             new("Operation", "Limits", "System, paging, compressed, encrypted, read-only, redirected and busy files are excluded; only fully allocated sparse files with supported move units are eligible. Packing is best effort, up to eight passes."),
             new("Operation", "Map updates", "Keep analyzed colors and update verified moves. Compare contiguous data, fragmented files in the plan, internal gaps and free space at the end against the starting sample. Full analysis follows.")
         };
-        if (MaintenancePolicy.For(plan.Media) == MaintenanceKind.SsdMaintenance)
+        if (MaintenancePolicy.For(plan.Media) == MaintenanceKind.Retrim)
         {
             // For SSD maintenance only the four "Selected volume" rows remain, and the HDD
             // operation rows give way to retrim rows. Media rows follow in both cases.

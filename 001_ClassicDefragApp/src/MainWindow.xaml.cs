@@ -1414,7 +1414,7 @@ public partial class MainWindow : Window
             if (preparedPlan is not null && !closed && !stopRequested)
             {
                 var retrim = MaintenancePolicy.For(preparedPlan.Media) == MaintenanceKind.Retrim;
-                if (MaintenancePolicy.For(preparedPlan.Media) == MaintenanceKind.None)
+                if (MaintenancePolicy.For(preparedPlan.Media) == MaintenanceKind.Unavailable)
                     throw new InvalidOperationException(MaintenancePolicy.UnavailableReason(preparedPlan.Media));
                 // Defragmentation needs a complete, uncancelled analysis as its baseline; retrim
                 // needs none.
@@ -1655,7 +1655,7 @@ public partial class MainWindow : Window
             : media?.Kind == MediaKind.Ssd
                 ? "Optimize SSD"
                 : media is null ? "Identify drive" : "Unavailable";
-        OptimizeButton.IsEnabled = !busy && kind != MaintenanceKind.None;
+        OptimizeButton.IsEnabled = !busy && kind != MaintenanceKind.Unavailable;
         ScheduleButton.IsEnabled = !busy && media?.Kind is MediaKind.Hdd or MediaKind.Ssd;
         OptimizeButton.ToolTip = kind switch
         {

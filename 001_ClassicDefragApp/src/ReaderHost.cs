@@ -121,7 +121,7 @@ internal static class ReaderHost
                         cancellation);
                     var maintenance = MaintenancePolicy.For(approvedVolume.Media);
                     MapSnapshot? prepared = null;
-                    if (maintenance == MaintenanceKind.Compact)
+                    if (maintenance == MaintenanceKind.Defragment)
                     {
                         // A null result means no cached analysis was usable, and a fresh planning
                         // scan runs instead.
@@ -198,7 +198,7 @@ internal static class ReaderHost
                     if (maintenance == MaintenanceKind.Retrim)
                         finalReport = await WindowsAnalysis.RetrimAsync(approvedVolume, row => send(new(
                             "engine-row", "", Row: row)), cancellation);
-                    else if (maintenance == MaintenanceKind.Compact && approved is not null)
+                    else if (maintenance == MaintenanceKind.Defragment && approved is not null)
                     {
                         // Clears any pause left from an earlier request, so the new run does not
                         // start out stalled.
@@ -270,7 +270,7 @@ internal static class ReaderHost
                 // The cache is filled only from a complete, uncancelled scan of fixed media; any
                 // other result is still sent but not cached.
                 if (builder is not null && snapshot.Analysis is { Complete: true, Cancelled: false }
-                    && snapshot.Media?.Kind == MediaKind.Fixed)
+                    && snapshot.Media?.Kind == MediaKind.Hdd)
                 {
                     try
                     {

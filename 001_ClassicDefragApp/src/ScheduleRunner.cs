@@ -99,9 +99,9 @@ internal static class ScheduleRunner
                 var kind = MaintenancePolicy.For(plan.Media);
                 if (kind == MaintenanceKind.Unavailable)
                     throw new IOException(MaintenancePolicy.UnavailableReason(plan.Media));
-                report = report with { Media = plan.Media, Operation = kind == MaintenanceKind.SsdTrim ? "Scheduled SSD optimization (TRIM)" : "Scheduled HDD defragmentation", Outcome = "Preparing the drive." };
+                report = report with { Media = plan.Media, Operation = kind == MaintenanceKind.Retrim ? "Scheduled SSD optimization (TRIM)" : "Scheduled HDD defragmentation", Outcome = "Preparing the drive." };
                 await SaveAsync(report, reportPath);
-                if (kind == MaintenanceKind.HddDefragment)
+                if (kind == MaintenanceKind.Defragment)
                 {
                     live.Phase("Analyzing", "Analyzing the HDD before scheduled defragmentation…");
                     // Only the HDD path sets prepared. Later, that decides whether
@@ -118,7 +118,7 @@ internal static class ScheduleRunner
                     // the task.
                     after = await Task.Run(() => disk.Read(settings.Drive, "", capture, operation.Token, false, plan.Media));
                     plan = await Task.Run(() => OptimizationPlanner.Prepare(settings.Drive, operation.Token));
-                    if (plan.VolumeName != settings.Volume || MaintenancePolicy.For(plan.Media) != MaintenanceKind.SsdTrim)
+                    if (plan.VolumeName != settings.Volume || MaintenancePolicy.For(plan.Media) != MaintenanceKind.Retrim)
                         throw new IOException("The SSD identity or maintenance support changed. No task started.");
                 }
                 // At this point after holds the before-maintenance snapshot. It is stored as
@@ -138,7 +138,7 @@ internal static class ScheduleRunner
                     final = await WindowsAnalysis.RetrimAsync(plan, row => capture(new WorkerReply("engine-row", "", null, null, row)), operation.Token);
                 }
                 live.Publish(new WorkerReply("engine-result", "", null, null, null, final));
-                live.Phase("Verifying", kind == MaintenanceKind.HddDefragment ? "Verifying the resulting file layout…" : "Refreshing SSD space usage…");
+                live.Phase("Verifying", kind == MaintenanceKind.Defragment ? "Verifying the resulting file layout…" : "Refreshing SSD space usage…");
                 // This save happens before the final read, so the engine rows are on disk even if
                 // verification fails or is stopped.
                 report = report with { Rows = final.Rows, Performance = performance, Packing = packing, Outcome = "Maintenance ended. Checking the result." };
@@ -148,11 +148,11 @@ internal static class ScheduleRunner
                 // The boolean argument is true only for HDD runs, and the read uses the media type
                 // from the latest plan.
                 var final0 = await Task.Run(() => disk.Read(settings.Drive, "", capture, operation.Token,
-                    kind == MaintenanceKind.HddDefragment, plan.Media));
+                    kind == MaintenanceKind.Defragment, plan.Media));
                 live.Publish(new WorkerReply("snapshot", "", null, final0));
                 if (OptimizationPlanner.VolumeName(settings.Drive) != settings.Volume)
                     throw new IOException("The volume changed during the final check. The result could not be verified.");
-                if (kind == MaintenanceKind.HddDefragment)
+                if (kind == MaintenanceKind.Defragment)
                 {
                     var verify = VerificationSummary.Build(after, final0, "", final);
                     // The verification rows are appended after the engine rows, and the

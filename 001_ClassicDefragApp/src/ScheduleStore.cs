@@ -147,7 +147,7 @@ internal static class ScheduleStore
             throw new IOException("The selected drive changed. Select it again before saving a schedule.");
         // The media check applies only to enabled schedules, so a disabled schedule can still be
         // saved for any drive.
-        if (settings.Enabled && MaintenancePolicy.For(OptimizationPlanner.Prepare(settings.Drive).Media) == MaintenanceKind.None)
+        if (settings.Enabled && MaintenancePolicy.For(OptimizationPlanner.Prepare(settings.Drive).Media) == MaintenanceKind.Unavailable)
             throw new IOException("This drive does not support scheduled maintenance.");
         var privateRoot = Root;
         var scheduleDirectory = SettingsDirectory;

@@ -33,3 +33,9 @@ public sealed record AnalysisSummary(
     string CurrentPath,
     string[] ErrorSamples,
     FragmentedStream[]? FragmentedFiles = null);
+
+/// <summary>
+/// One run of a stream: VirtualCluster is its offset in the stream, LogicalCluster its place on the
+/// volume (negative for a sparse hole) and Length its cluster count.
+/// </summary>
+public sealed record ClusterExtent(long VirtualCluster, long LogicalCluster, long Length);

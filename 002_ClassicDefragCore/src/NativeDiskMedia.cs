@@ -21,3 +21,17 @@ public sealed record DiskMediaInfo(
     bool? IncursSeekPenalty,
     bool? TrimEnabled,
     string Reason);
+
+/// <summary>
+/// The media of one volume: the kind that all its disks share (Mixed when they differ), each
+/// disk's classification and the storage provider's error, if it gave one.
+/// </summary>
+public sealed record VolumeMediaInfo(
+    MediaKind Kind,
+    DiskMediaInfo[] Disks,
+    DateTimeOffset QueriedAt,
+    string? ProviderError = null)
+{
+    public string Summary => MediaClassifier.Label(Kind) + (Disks.Length == 0 ? "" : " · " +
+        string.Join("; ", Disks.Select(disk => $"Disk {disk.Number}: {disk.Model} ({disk.Bus})")));
+}

@@ -51,10 +51,9 @@ public static class WindowsAnalysis
             // Blocks this pool thread until the tool ends. The graceful-stop callback means
             // cancellation asks the tool to stop instead of killing it.
             EngineReport result = RunProcessAsync(start, approved.Drive, report, cancellation, console.RequestStop).GetAwaiter().GetResult();
-            EngineReport reviewed = result with { Operation = "retrim" };
             // Three explanatory rows are placed ahead of the tool's rows. They only appear in the
             // returned report and are never passed to the report callback.
-            reviewed.Rows = [new("Operation", "Maintenance", "SSD retrim"), new("Operation", "File placement", "Retrim does not move files or consolidate free space."), new("Operation", "Result scope", "The reported completion is the maintenance command's result, not a flash-health check or measured speed improvement."), .. result.Rows];
+            EngineReport reviewed = result with { Operation = "retrim", Rows = [new("Operation", "Maintenance", "SSD retrim"), new("Operation", "File placement", "Retrim does not move files or consolidate free space."), new("Operation", "Result scope", "The reported completion is the maintenance command's result, not a flash-health check or measured speed improvement."), .. result.Rows] };
             return reviewed;
         }
         finally { if (acquired) operation.ReleaseMutex(); }
