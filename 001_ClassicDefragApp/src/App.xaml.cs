@@ -7,7 +7,6 @@
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
-using ClassicDefrag.App.Models;
 using ClassicDefrag.Core;
 
 namespace ClassicDefrag.App;
@@ -53,7 +52,7 @@ public partial class App : Application
             if (e.Args.Length == 0 || e.Args.Length == 2 && e.Args[0] == "--scheduled-view" && Guid.TryParseExact(e.Args[1], "N", out _))
             {
                 var scheduleId = e.Args.Length == 0 ? "" : e.Args[1];
-                Models.ScheduleLiveState? live = null;
+                ScheduleLiveState? live = null;
                 // Reads up to 10 times and waits 300 ms after each stale read, so a pass that
                 // never reports fresh state costs about 3 seconds before the viewer gives up.
                 if (scheduleId.Length > 0)

@@ -175,7 +175,7 @@ internal static class ReaderHost
                     // A cancel that arrives late sends a cancelled reply instead of a plan, and
                     // the catch clears the pending state set above.
                     cancellation.ThrowIfCancellationRequested();
-                    send(new("plan", "", null, prepared, Volume: pendingVolume));
+                    send(new("plan", "", null, prepared, Plan: pendingVolume));
                 }
                 else if (request.Operation == "optimize")
                 {

@@ -87,10 +87,10 @@ public partial class ScheduleWindow : Window
     {
         // Reverses the hour mapping: index 11 ("12") gives 0, plus 12 for PM, so 12 PM becomes
         // Hour 12.
-        var value = initial with { Frequency = (ScheduleFrequency)FrequencyBox.SelectedIndex, Hour = ((HourBox.SelectedIndex + 1) % 12) + PeriodBox.SelectedIndex * 12, Minute = MinuteBox.SelectedIndex, Weekday = (DayOfWeek)WeekdayBox.SelectedIndex };
-        value.MonthDay = MonthDayBox.SelectedIndex == 28 ? 0 : MonthDayBox.SelectedIndex + 1;
-        value.AnchorMonth = AnchorBox.SelectedIndex + 1;
-        value.Enabled = EnabledBox.IsChecked == true;
+        var value = initial with { Frequency = (ScheduleFrequency)FrequencyBox.SelectedIndex, Hour = ((HourBox.SelectedIndex + 1) % 12) + PeriodBox.SelectedIndex * 12, Minute = MinuteBox.SelectedIndex, Weekday = (DayOfWeek)WeekdayBox.SelectedIndex,
+            MonthDay = MonthDayBox.SelectedIndex == 28 ? 0 : MonthDayBox.SelectedIndex + 1,
+            AnchorMonth = AnchorBox.SelectedIndex + 1,
+            Enabled = EnabledBox.IsChecked == true };
         // Validation runs here, so the preview and both save paths only ever receive a validated
         // value.
         value.Validate();
