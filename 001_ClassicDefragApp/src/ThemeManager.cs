@@ -32,7 +32,7 @@ public static class ThemeManager
         "ClassicDefrag", "theme.txt");
 
     /// <summary>
-    /// Its keys are the full list of resource names Apply replaces for every theme, so Silver and
+    /// Its keys are the full list of palette names Apply replaces for every theme, so Silver and
     /// LightBlue must contain each of them or the indexer throws.
     /// </summary>
     static readonly Dictionary<string, string> Gold = new()
@@ -182,6 +182,28 @@ public static class ThemeManager
         ["PaletteFFCF68"] = "#326D9E"
     };
 
+    /// <summary>
+    /// Role names the windows look up, each shown in one palette colour. A resource cannot follow a
+    /// replaced one by itself, so Apply points every role at its palette's new brush, and
+    /// TranspositionColor at that brush's colour.
+    /// </summary>
+    static readonly Dictionary<string, string> Roles = new()
+    {
+        ["AccentBrush"] = "Palette52D9C1",
+        ["SubtleTextBrush"] = "Palette71899F",
+        ["MediumTextBrush"] = "Palette9EB1C3",
+        ["SecondaryTextBrush"] = "PaletteC6D7E6",
+        ["PrimaryActionForegroundBrush"] = "Palette0B1623",
+        ["PrimaryActionDisabledForegroundBrush"] = "Palette334B61",
+        ["CardBorderBrush"] = "Palette223348",
+        ["CardBackgroundBrush"] = "Palette101E2D",
+        ["WindowBorderBrush"] = "Palette304356",
+        ["ControlBackgroundBrush"] = "Palette182A3C",
+        ["MapUnknownBrush"] = "Palette425A73",
+        ["MapChangedFillBrush"] = "PaletteFFCF68",
+        ["MapChangedBorderBrush"] = "PaletteFFCF68",
+    };
+
     public static AppTheme Current { get; private set; } = AppTheme.Midnight;
     public static bool IsGold => Current == AppTheme.Gold;
     /// <summary>
@@ -240,6 +262,9 @@ public static class ThemeManager
             brush.Freeze();
             Application.Current.Resources[name] = brush;
         }
+        foreach (var (role, name) in Roles)
+            Application.Current.Resources[role] = Application.Current.Resources[name];
+        Application.Current.Resources["TranspositionColor"] = ((SolidColorBrush)Application.Current.Resources["Palette8AF5DE"]).Color;
         // The icon file name is built from the enum name, so each theme needs an asset named
         // ClassicDefrag plus that name, such as ClassicDefragGold.ico.
         var icon = BitmapFrame.Create(new Uri("pack://application:,,,/ClassicDefrag;component/Assets/ClassicDefrag" + theme + ".ico"));
