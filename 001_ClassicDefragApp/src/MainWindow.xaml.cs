@@ -1421,6 +1421,11 @@ public partial class MainWindow : Window
                 if (!retrim && before?.Analysis is not { Complete: true, Cancelled: false })
                     throw new InvalidOperationException(
                         "The completed planning baseline was not received. Analyze again before starting.");
+                // The plan is confirmed before anything is captured or requested; Cancel ends here
+                // with nothing changed.
+                if (new DetailsWindow(retrim ? "Optimize SSD" : "Defragment HDD", DetailsWindow.PlanRows(preparedPlan), true)
+                    { Owner = this }.ShowDialog() != true)
+                    throw new OperationCanceledException("Maintenance was not started. Nothing was changed.");
                 StatusText.Text = retrim
                     ? "Drive space checked. Ready to optimize your SSD."
                     : "Analysis ready. Starting layout captured before defragmentation.";
