@@ -3,7 +3,7 @@
  * proportion to its clusters: the selected file, fragmented, contiguous and unidentified data (an
  * SSD's plain view shows used space only), with free space left in the background colour. Changed
  * cells and the cells of a reported move flash for half a second and keep an outline until the
- * next snapshot. Colours come from the theme when one is loaded and fall back to fixed ones, so a
+ * next snapshot, while the map is on screen. Colours come from the theme when one is loaded and fall back to fixed ones, so a
  * scheduled run can render the map with no window.
  */
 using System.Windows;
@@ -65,8 +65,10 @@ public sealed class DiskMapView : FrameworkElement
 
     private static bool Overlaps(MapCell cell, long start, long length) => cell.Start < start + length && start < cell.Start + cell.Length;
 
+    /// <summary>Only a map on screen flashes, so an off-screen capture shows plain cells.</summary>
     private void Flash(IEnumerable<int> cells)
     {
+        if (!IsLoaded) return;
         var until = DateTime.UtcNow.AddSeconds(0.5);
         foreach (var cell in cells) changes[cell] = until;
         flashTimer.Stop();
