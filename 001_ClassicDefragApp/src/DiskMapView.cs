@@ -3,8 +3,8 @@
  * proportion to its clusters: the selected file, fragmented, contiguous and unidentified data (an
  * SSD's plain view shows used space only), with free space left in the background colour. Changed
  * cells and the cells of a reported move flash for half a second and keep an outline until the
- * next snapshot, while the map is on screen. Colours come from the theme when one is loaded and fall back to fixed ones, so a
- * scheduled run can render the map with no window.
+ * next snapshot, while the map is on screen. Colours come from the theme when one is loaded and
+ * fall back to fixed ones, so a scheduled run can render the map with no window.
  */
 using System.Windows;
 using System.Windows.Media;
