@@ -1,10 +1,11 @@
 /*
  * Draws a map snapshot's cells as rows of small squares. Each square fills from the bottom in
  * proportion to its clusters: the selected file, fragmented, contiguous and unidentified data (an
- * SSD's plain view shows used space only), with free space left in the background colour. Changed
- * cells and the cells of a reported move flash for half a second and keep an outline until the
- * next snapshot, while the map is on screen. Colours come from the theme when one is loaded and
- * fall back to fixed ones, so a scheduled run can render the map with no window.
+ * SSD's plain view shows used space only), with free space left in the background colour. While
+ * the map is on screen, a cell flashes for half a second when it first shows as changed, or when a
+ * reported move touches it, and keeps an outline while later snapshots still mark it changed.
+ * Colours come from the theme when one is loaded and fall back to fixed ones, so a scheduled run
+ * can render the map with no window.
  */
 using System.Windows;
 using System.Windows.Media;
@@ -30,7 +31,7 @@ public sealed class DiskMapView : FrameworkElement
 
     public DiskMapView() => flashTimer.Tick += (_, _) => { flashTimer.Stop(); InvalidateVisual(); };
 
-    /// <summary>Whether a new snapshot's Changed cells flash and keep an outline.</summary>
+    /// <summary>Whether a snapshot's Changed cells flash and keep an outline.</summary>
     public bool FlashAllocationChanges { get; set; } = true;
 
     public bool ShowSsdFileLayout { get => ssdLayout; set { ssdLayout = value; InvalidateVisual(); } }
@@ -41,9 +42,10 @@ public sealed class DiskMapView : FrameworkElement
         set
         {
             snapshot = value;
-            changes.Clear();
-            if (value is not null && FlashAllocationChanges)
-                Flash(Enumerable.Range(0, value.Cells.Length).Where(index => value.Cells[index].Changed));
+            int[] changed = value is null || !FlashAllocationChanges ? [] :
+                [.. Enumerable.Range(0, value.Cells.Length).Where(index => value.Cells[index].Changed)];
+            foreach (var index in changes.Keys.Except(changed).ToArray()) changes.Remove(index);
+            Flash(changed.Where(index => !changes.ContainsKey(index)).ToArray());
             Relayout();
             InvalidateVisual();
         }
