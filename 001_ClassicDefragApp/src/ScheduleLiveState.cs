@@ -53,16 +53,16 @@ internal sealed class ScheduleLive : IAsyncDisposable
     private ScheduleLiveState state;
 
     /// <summary>
-    /// Writes the starting state at once, so a viewer opened next finds it fresh. A null path puts
-    /// the live file beside the schedule's settings.
+    /// Writes the starting state, with the starting map if one is given, at once, so a viewer opened
+    /// next finds it fresh.
     /// </summary>
-    internal ScheduleLive(ScheduleSettings settings, CancellationTokenSource operation, MoveControl control, string? path, string reportName)
+    internal ScheduleLive(ScheduleSettings settings, CancellationTokenSource operation, MoveControl control, MapSnapshot? snapshot, string reportName)
     {
-        this.path = path ?? ScheduleStore.SettingsPath(settings.Id) + ".live.json";
+        path = LivePath(settings.Id);
         this.operation = operation;
         this.control = control;
         state = new(settings.Id, Guid.NewGuid().ToString("N"), settings.Drive, settings.Volume, Environment.ProcessId,
-            DateTimeOffset.UtcNow, ReportName: reportName);
+            DateTimeOffset.UtcNow, Snapshot: snapshot, ReportName: reportName);
         Write();
         heartbeat = BeatAsync();
         server = Task.Run(() => ServeAsync(settings.ViewerSid));
@@ -102,26 +102,21 @@ internal sealed class ScheduleLive : IAsyncDisposable
     }
 
     /// <summary>
-    /// Pause and resume act only while the run can pause; stop acts until the run completes, and
-    /// cancels the operation. Other bytes change nothing.
+    /// 1 pauses the moves, 2 resumes them, 3 cancels the operation and marks Stopping. Other bytes
+    /// change nothing.
     /// </summary>
     internal void Control(byte command)
     {
-        var stop = false;
-        lock (sync)
+        if (command is 1 or 2)
         {
-            if (command is 1 or 2 && state.CanPause)
-            {
-                if (command == 1) control.Pause(); else control.Resume();
-                state = state with { PauseRequested = command == 1 };
-            }
-            else if (command == 3 && !state.Completed)
-            {
-                stop = true;
-                state = state with { Stopping = true };
-            }
+            if (command == 1) control.Pause(); else control.Resume();
+            lock (sync) state = state with { PauseRequested = command == 1 };
         }
-        if (stop) operation.Cancel();
+        else if (command == 3)
+        {
+            lock (sync) state = state with { Stopping = true };
+            operation.Cancel();
+        }
         Write();
     }
 
@@ -196,11 +191,11 @@ internal sealed class ScheduleLive : IAsyncDisposable
     /// <summary>
     /// Null when the file is missing, unreadable, half written or holds another schedule's state.
     /// </summary>
-    internal static ScheduleLiveState? Read(string id, string? path = null)
+    internal static ScheduleLiveState? Read(string id)
     {
         try
         {
-            using var stream = new FileStream(path ?? ScheduleStore.SettingsPath(id) + ".live.json", FileMode.Open,
+            using var stream = new FileStream(LivePath(id), FileMode.Open,
                 FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
             var state = JsonSerializer.Deserialize<ScheduleLiveState>(stream);
             return state?.Id == id ? state : null;
@@ -220,6 +215,8 @@ internal sealed class ScheduleLive : IAsyncDisposable
             throw new IOException("The scheduled task's control channel belongs to another process.");
         await pipe.WriteAsync(new[] { command }, timeout.Token);
     }
+
+    private static string LivePath(string id) => ScheduleStore.SettingsPath(id) + ".live.json";
 
     private static string PipeName(string runId) => "ClassicDefrag-Schedule-" + runId;
 

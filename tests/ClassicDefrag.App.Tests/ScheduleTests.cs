@@ -49,12 +49,12 @@ public class ScheduleTests
     [Fact]
     public async Task LiveFileFollowsTheRunUntilItCompletes()
     {
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "live.json");
         var settings = Settings();
+        Directory.CreateDirectory(ScheduleStore.SettingsDirectory);
         using var control = new MoveControl();
         using var operation = new CancellationTokenSource();
-        var live = new ScheduleLive(settings, operation, control, path, "a.zip");
-        var started = ScheduleLive.Read(settings.Id, path)!;
+        var live = new ScheduleLive(settings, operation, control, null, "a.zip");
+        var started = ScheduleLive.Read(settings.Id)!;
         Assert.True(started.Fresh);
         Assert.Equal(("Checking", Environment.ProcessId, "a.zip"), (started.Phase, started.ProcessId, started.ReportName));
         live.Publish(new("snapshot", "", null, Snapshot()));
@@ -62,29 +62,27 @@ public class ScheduleTests
         live.Publish(new("move", "", Move: new("x", 1, 2, 3, "moved")));
         live.Publish(new("paused", "Paused between moves."));
         live.Phase("Defragmenting", "Running");
-        var running = ScheduleLive.Read(settings.Id, path)!;
+        var running = ScheduleLive.Read(settings.Id)!;
         Assert.Equal((started.RunId, 2L, 1L, true, "Running"), (running.RunId, running.SnapshotVersion, running.MoveVersion, running.Paused, running.Message));
         live.Publish(new("resumed", ""));
         live.Finish("Done.", "b.zip");
         await live.DisposeAsync();
-        var finished = ScheduleLive.Read(settings.Id, path)!;
+        var finished = ScheduleLive.Read(settings.Id)!;
         Assert.Equal((true, false, "Done.", "b.zip"), (finished.Completed, finished.Paused, finished.Message, finished.ReportName));
-        Assert.Null(ScheduleLive.Read(Settings(guid: "1d5f3c1e-2a4b-4c6d-8e9f-a0b1c2d3e4f5").Id, path));
-        Assert.Null(ScheduleLive.Read(settings.Id, path + ".missing"));
+        File.Copy(ScheduleStore.SettingsPath(settings.Id) + ".live.json", ScheduleStore.SettingsPath(Settings(guid: "1d5f3c1e-2a4b-4c6d-8e9f-a0b1c2d3e4f5").Id) + ".live.json", true);
+        Assert.Null(ScheduleLive.Read(Settings(guid: "1d5f3c1e-2a4b-4c6d-8e9f-a0b1c2d3e4f5").Id));
+        Assert.Null(ScheduleLive.Read(Settings(guid: "2d5f3c1e-2a4b-4c6d-8e9f-a0b1c2d3e4f5").Id));
     }
 
     [Fact]
-    public async Task ControlPausesOnlyWhileDefragmentingAndStopCancelsTheRun()
+    public async Task ControlPausesResumesAndStopsTheRun()
     {
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "live.json");
         var settings = Settings();
+        Directory.CreateDirectory(ScheduleStore.SettingsDirectory);
         using var control = new MoveControl();
         using var operation = new CancellationTokenSource();
-        var live = new ScheduleLive(settings, operation, control, path, "a.zip");
-        ScheduleLiveState State() => ScheduleLive.Read(settings.Id, path)!;
-        live.Control(1);
-        Assert.False(State().PauseRequested);
-        live.Phase("Defragmenting", "Running");
+        var live = new ScheduleLive(settings, operation, control, null, "a.zip");
+        ScheduleLiveState State() => ScheduleLive.Read(settings.Id)!;
         live.Control(1);
         Assert.True(State().PauseRequested);
         var kinds = new List<string>();
@@ -94,7 +92,6 @@ public class ScheduleTests
         await worker;
         Assert.Equal(["paused", "resumed"], kinds);
         live.Control(3);
-        live.Control(1);
         Assert.Equal((true, false), (State().Stopping, State().PauseRequested));
         Assert.True(operation.IsCancellationRequested);
         await live.DisposeAsync();
