@@ -52,12 +52,12 @@ public class MediaPolicyTests
     }
 
     [Fact]
-    public void LeaseRefusesASecondHolderUntilReleasedFromAnotherThread()
+    public async Task LeaseRefusesASecondHolderUntilReleasedFromAnotherThread()
     {
         var volume = @"\\?\Volume{" + Guid.NewGuid() + @"}\";
         var lease = MaintenanceLease.Acquire(volume);
         Assert.Throws<InvalidOperationException>(() => MaintenanceLease.Acquire(volume));
-        Task.Run(lease.Dispose).Wait();
+        await Task.Run(lease.Dispose);
         MaintenanceLease.Acquire(volume).Dispose();
     }
 }
