@@ -2,8 +2,9 @@
  * Draws a map snapshot's cells as rows of small squares. Each square fills from the bottom in
  * proportion to its clusters: the selected file, fragmented, contiguous and unidentified data (an
  * SSD's plain view shows used space only), with free space left in the background colour. While
- * the map is on screen, a cell flashes for half a second when it first shows as changed, or when a
- * reported move touches it, and keeps an outline while later snapshots still mark it changed.
+ * the map is on screen, a cell flashes for half a second when it is marked changed, when its
+ * allocation differs from the previous map of the same drive, or when a reported move touches it,
+ * and keeps an outline until another drive's map is shown; a cell marked changed is outlined.
  * Colours come from the theme when one is loaded and fall back to fixed ones, so a scheduled run
  * can render the map with no window.
  */
@@ -41,11 +42,17 @@ public sealed class DiskMapView : FrameworkElement
         get => snapshot;
         set
         {
+            var previous = snapshot;
             snapshot = value;
+            // A map of the same drive and layout is compared with the one it replaces, so a read
+            // shows what changed since the last one; another drive or layout starts afresh.
+            var same = previous is not null && value is not null && previous.Drive == value.Drive &&
+                previous.Cells.Length == value.Cells.Length;
+            if (!same) changes.Clear();
+            bool Differs(int index) => same && previous!.Cells[index].Allocated != value!.Cells[index].Allocated;
             int[] changed = value is null || !FlashAllocationChanges ? [] :
-                [.. Enumerable.Range(0, value.Cells.Length).Where(index => value.Cells[index].Changed)];
-            foreach (var index in changes.Keys.Except(changed).ToArray()) changes.Remove(index);
-            Flash(changed.Where(index => !changes.ContainsKey(index)).ToArray());
+                [.. Enumerable.Range(0, value.Cells.Length).Where(index => value.Cells[index].Changed || Differs(index))];
+            Flash(changed.Where(index => !changes.ContainsKey(index) || Differs(index)).ToArray());
             Relayout();
             InvalidateVisual();
         }
@@ -115,7 +122,7 @@ public sealed class DiskMapView : FrameworkElement
                 context.DrawRectangle(brush, null, new Rect(box.X, top - height, Cell, height));
                 top -= height;
             }
-            if (changed) context.DrawRectangle(null, outline, box);
+            if (changed || cell.Changed) context.DrawRectangle(null, outline, box);
         }
     }
 
