@@ -247,7 +247,7 @@ public static class NativeCompaction
 
     /// <summary>The physical runs that hold the file's clusters [vcn, vcn + count), in order, with
     /// adjacent pieces merged.</summary>
-    private static List<(long Start, long Length)> Runs(FileLayout layout, long vcn, long count)
+    internal static List<(long Start, long Length)> Runs(FileLayout layout, long vcn, long count)
     {
         var runs = new List<(long Start, long Length)>();
         foreach (var extent in layout.Extents)

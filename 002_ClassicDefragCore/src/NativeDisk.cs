@@ -158,14 +158,7 @@ public sealed class NativeDisk
     /// <summary>A fragmented stream's physical runs in bytes and the reason the app would not move it.</summary>
     private static FragmentedStream Fragmented(FileLayout layout, int clusterBytes)
     {
-        var runs = new List<long>();
-        long next = -1;
-        foreach (var extent in layout.Extents.Where(extent => extent.LogicalCluster >= 0))
-        {
-            if (extent.LogicalCluster == next) runs[^1] += extent.Length * clusterBytes;
-            else runs.Add(extent.Length * clusterBytes);
-            next = extent.LogicalCluster + extent.Length;
-        }
+        var runs = NativeCompaction.Runs(layout, 0, layout.AllocatedClusters).Select(run => run.Length * clusterBytes).ToList();
         return new(layout.Path, layout.AllocatedClusters * clusterBytes, runs.Count, runs.Min(), runs.Max(),
             runs.Count(size => size <= 64L << 20), [.. runs], MoveEligibility.Reason(layout, layout.Attributes));
     }
