@@ -28,10 +28,11 @@ public static class MediaClassifier
     {
         var disk = inventory.Disks.FirstOrDefault(item => item.Number == evidence.Number);
         // MSFT_Disk and MSFT_PhysicalDisk share UniqueId for a plain disk; the serial number is the
-        // fallback where the formats differ.
+        // fallback where the formats differ. The provider gives null for a disk without a serial
+        // number, read here as empty.
         var physical = disk is null ? null : inventory.PhysicalDisks.FirstOrDefault(item =>
-            item.UniqueId.Length > 0 && item.UniqueId == disk.UniqueId ||
-            item.SerialNumber.Trim().Length > 0 && item.SerialNumber.Trim() == disk.SerialNumber.Trim());
+            (item.UniqueId ?? "").Length > 0 && item.UniqueId == disk.UniqueId ||
+            (item.SerialNumber ?? "").Trim().Length > 0 && item.SerialNumber!.Trim() == (disk.SerialNumber ?? "").Trim());
         var bus = disk?.BusType ?? evidence.BusType;
         var model = evidence.Model.Trim().Length > 0 ? evidence.Model.Trim() : disk?.FriendlyName ?? "";
         DiskMediaInfo Result(MediaKind kind, string reason) =>

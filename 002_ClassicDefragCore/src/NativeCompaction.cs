@@ -5,7 +5,8 @@
  * each file shifts down into the gap before it, through temporary free space when the shift would
  * overlap its own clusters. A file is opened against its last known layout and skipped if that
  * changed; moves go in bounded requests with pause and stop checks between them, and each counts
- * only once a fresh read of the file's layout confirms it.
+ * only once a fresh read of the file's layout confirms it. A refused move skips the file and reads
+ * the volume's free space again, since another program may have taken the clusters.
  */
 using System.Diagnostics;
 
@@ -146,7 +147,11 @@ public static class NativeCompaction
                         using (timings.Measure("Move request"))
                             volume.Move(file, vcn + done, target, (int)length);
                     }
-                    catch (IOException) { return Skip(index, "Move refused"); }
+                    catch (IOException)
+                    {
+                        volume.Refresh(cancellation);
+                        return Skip(index, "Move refused");
+                    }
                     var previous = layout;
                     using (timings.Measure("Read layout"))
                         files[index] = layout = file.Read(cancellation);

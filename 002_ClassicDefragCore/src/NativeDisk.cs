@@ -158,7 +158,7 @@ public sealed class NativeDisk
     /// <summary>A fragmented stream's physical runs in bytes and the reason the app would not move it.</summary>
     private static FragmentedStream Fragmented(FileLayout layout, int clusterBytes)
     {
-        var runs = NativeCompaction.Runs(layout, 0, layout.AllocatedClusters).Select(run => run.Length * clusterBytes).ToList();
+        var runs = NativeCompaction.Runs(layout, 0, long.MaxValue).Select(run => run.Length * clusterBytes).ToList();
         return new(layout.Path, layout.AllocatedClusters * clusterBytes, runs.Count, runs.Min(), runs.Max(),
             runs.Count(size => size <= 64L << 20), [.. runs], MoveEligibility.Reason(layout, layout.Attributes));
     }

@@ -3,8 +3,9 @@ namespace ClassicDefrag.Core.Tests;
 public class MediaPolicyTests
 {
     private static readonly StorageInventory Inventory = new(
-        [new(0, "Disk Zero", "id0", 8, "S0", 1, 11), new(1, "Disk One", "id1", 8, "S1", 1, 17), new(2, "Virtual", "id2", 8, "S2", 1, 15)],
-        [new("Disk Zero", "id0", 8, "S0", 1, 11, 3), new("Disk One", "id1", 8, "S1", 1, 17, 4)]);
+        [new(0, "Disk Zero", "id0", 8, "S0", 1, 11), new(1, "Disk One", "id1", 8, "S1", 1, 17), new(2, "Virtual", "id2", 8, "S2", 1, 15),
+         new(3, "No Serial", null!, 0, null!, 1, 11)],
+        [new("No Serial", null!, 0, null!, 1, 11, 3), new("Disk Zero", "id0", 8, "S0", 1, 11, 3), new("Disk One", "id1", 8, "S1", 1, 17, 4)]);
 
     private static DiskMediaInfo Disk(uint number, bool? seek, bool? trim = null, string? error = null) =>
         MediaClassifier.Classify(new(number, "", "", 0, seek, trim, error), Inventory);
@@ -18,6 +19,7 @@ public class MediaPolicyTests
         Assert.Equal(MediaKind.Ssd, Disk(1, null).Kind);
         Assert.Equal(MediaKind.Unknown, Disk(0, false).Kind);
         Assert.Equal(MediaKind.Virtual, Disk(2, false).Kind);
+        Assert.Equal(MediaKind.Unknown, Disk(3, true).Kind);
         Assert.Equal(MediaKind.Unknown, Disk(1, false, true, "Access is denied.").Kind);
         Assert.Equal(MediaKind.Ssd, MediaClassifier.Classify(new(5, "Loose", "", 11, false, true), new([], [], "provider down")).Kind);
     }
