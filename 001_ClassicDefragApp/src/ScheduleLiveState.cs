@@ -121,16 +121,18 @@ internal sealed class ScheduleLive : IAsyncDisposable
     }
 
     /// <summary>
-    /// Readers share the file for writing, so a write never fails on a reader; a read that meets a
-    /// half-written file gets no state, and the next read gets the whole one.
+    /// Writes the whole state to "&lt;live file&gt;.tmp", which the viewers' "*.json.live.json" pattern
+    /// does not match, then replaces the live file with it. Readers share the live file for
+    /// deletion, so the replace never waits on a reader and a read always gets a whole state.
     /// </summary>
     private void Write()
     {
         lock (sync)
         {
             state = state with { UpdatedAt = DateTimeOffset.UtcNow };
-            using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read);
-            JsonSerializer.Serialize(stream, state);
+            using (var stream = new FileStream(path + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None))
+                JsonSerializer.Serialize(stream, state);
+            File.Move(path + ".tmp", path, true);
         }
     }
 
