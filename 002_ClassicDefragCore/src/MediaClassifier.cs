@@ -31,8 +31,8 @@ public static class MediaClassifier
         // fallback where the formats differ. The provider gives null for a disk without a serial
         // number, read here as empty.
         var physical = disk is null ? null : inventory.PhysicalDisks.FirstOrDefault(item =>
-            (item.UniqueId ?? "").Length > 0 && item.UniqueId == disk.UniqueId ||
-            (item.SerialNumber ?? "").Trim().Length > 0 && item.SerialNumber!.Trim() == (disk.SerialNumber ?? "").Trim());
+            !string.IsNullOrEmpty(item.UniqueId) && item.UniqueId == disk.UniqueId ||
+            !string.IsNullOrWhiteSpace(item.SerialNumber) && item.SerialNumber.Trim() == disk.SerialNumber?.Trim());
         var bus = disk?.BusType ?? evidence.BusType;
         var model = evidence.Model.Trim().Length > 0 ? evidence.Model.Trim() : disk?.FriendlyName ?? "";
         DiskMediaInfo Result(MediaKind kind, string reason) =>

@@ -68,7 +68,7 @@ public class CompactionTests
             volume["big.bin"].Unmovable = true;
         });
         using var control = new MoveControl();
-        // Once the engine has read its free space, another program takes the gap at 2.
+        // From the engine's first reply on, after it has read its free space, another program holds the gap at 2.
         var values = Values(NativeCompaction.Run(prepared, control, _ => volume.Add("late.txt", Plain, (2, 3)), default, volume));
         Assert.Equal(("2", "1", "1"), (values["Skipped files"], values["Changed since the analysis"], values["Move refused"]));
         Assert.Equal([new ClusterExtent(0, 7000, 4), new ClusterExtent(4, 7010, 4)], volume["a.txt"].Streams[""]);
