@@ -3,7 +3,7 @@
  * the constructor. Publish keeps only the newest reply of each keyed kind, limits queued row
  * replies, and wakes the loop. The loop waits, pauses, then drains the whole queue as one batch. A
  * failure on either side is recorded, empties the queue, turns later Publish calls into no-ops and
- * invokes the failed callback. DisposeAsync marks completion and waits for the last batch.
+ * invokes the failed callback once. DisposeAsync marks completion and waits for the last batch.
  */
 namespace ClassicDefrag.Core;
 
@@ -107,12 +107,15 @@ public sealed class WorkerReplyOutbox : IAsyncDisposable
     }
     catch(Exception exception)
     {
+      bool first;
       lock(sync)
       {
+        // An overflow recorded by Publish has already invoked the failed callback.
+        first=failure==null;
         failure=exception;
         pending.Clear();latest.Clear();rows=0;
       }
-      failed();
+      if(first)failed();
     }
   }
   public async ValueTask DisposeAsync()

@@ -38,6 +38,8 @@ public class WorkerOutputTests
         Assert.Equal(1, overflowed);
         Assert.Contains("Too many", stuck.Failure!.Message);
         release.SetResult();
+        await stuck.DisposeAsync();
+        Assert.Equal(1, overflowed);
     }
 
     [Fact]
