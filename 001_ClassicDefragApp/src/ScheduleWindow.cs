@@ -126,10 +126,17 @@ public partial class ScheduleWindow : Window
             LatestText.Text = "No scheduled result has been recorded yet.";
             if (!preview && File.Exists(latest))
             {
-                // The file must hold Updated and Outcome; if either is missing, GetProperty throws
-                // and the catch below reports it.
-                using var document = JsonDocument.Parse(File.ReadAllText(latest));
-                LatestText.Text = "Last recorded: " + document.RootElement.GetProperty("Updated").GetDateTimeOffset().ToLocalTime().ToString("g") + "\n" + document.RootElement.GetProperty("Outcome").GetString();
+                // The file must hold Updated and Outcome; a missing field or a malformed or
+                // half-written file is reported here and leaves the task status as read above.
+                try
+                {
+                    using var document = JsonDocument.Parse(File.ReadAllText(latest));
+                    LatestText.Text = "Last recorded: " + document.RootElement.GetProperty("Updated").GetDateTimeOffset().ToLocalTime().ToString("g") + "\n" + document.RootElement.GetProperty("Outcome").GetString();
+                }
+                catch (Exception error)
+                {
+                    LatestText.Text = "Could not read the last recorded result: " + error.Message;
+                }
             }
             ReportsButton.IsEnabled = !preview && Directory.Exists(directory);
             // Same rule as in SetSaving, reapplied here because taskRunning may have just changed.
