@@ -85,7 +85,8 @@ internal static class ScheduleStore
         };
         // The SID is taken in this unelevated process, so it names the user who asked for the
         // schedule rather than the account that approves the elevation prompt.
-        settings = settings with { ViewerSid = WindowsIdentity.GetCurrent().User!.Value };
+        using var identity = WindowsIdentity.GetCurrent();
+        settings = settings with { ViewerSid = identity.User!.Value };
         settings.Validate();
         // Base64 keeps the JSON as one argument with no quoting problems; Install rejects anything
         // longer than 8192 characters.
