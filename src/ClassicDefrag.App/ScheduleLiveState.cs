@@ -4,15 +4,12 @@
  * every second so that it stays fresh, and serves the run's control pipe, which takes one command
  * byte: 1 pauses, 2 resumes, 3 stops.
  */
-using System.Buffers;
-using System.Buffers.Binary;
 using System.IO.Pipes;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
-using System.Windows;
 using ClassicDefrag.Core;
 using Microsoft.Win32.SafeHandles;
 

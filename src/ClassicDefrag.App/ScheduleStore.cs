@@ -10,7 +10,6 @@
  */
 using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
 using System.Security.Principal;
 using System.Text.Json;
 using ClassicDefrag.Core;

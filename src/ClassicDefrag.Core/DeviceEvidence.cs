@@ -1,7 +1,4 @@
 using ClassicDefrag.Core.Native;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Runtime.InteropServices;
 using ClassicDefrag.Core.Native.Api;
 using Microsoft.Win32.SafeHandles;

@@ -2,12 +2,6 @@
  * Declares the contract for listing directory entries, identifying files, naming their streams and
  * reading a stream's layout on a volume.
  */
-using ClassicDefrag.Core.Native;
-using ClassicDefrag.Core.Native.Api;
-using System.Collections.Frozen;
-using System.IO.Compression;
-using System.Security.Principal;
-using System.Security.Cryptography;
 
 namespace ClassicDefrag.Core;
 

@@ -1,8 +1,6 @@
 /*
  * Declares media and maintenance enumerations whose zero values are Unknown and Unavailable.
  */
-using System.Runtime.ConstrainedExecution;
-using Microsoft.Win32.SafeHandles;
 namespace ClassicDefrag.Core;
 public enum MediaKind{Unknown,Hdd,Ssd,StorageClassMemory,Virtual,Mixed}
 public enum MaintenanceKind{Unavailable,Defragment,Retrim}

@@ -2,8 +2,6 @@
  * Declares contracts for an open file whose layout can be read again and a volume exposing its
  * cluster bitmap, free space, refresh and cluster moves.
  */
-using ClassicDefrag.Core.Native;
-using Microsoft.Win32.SafeHandles;
 
 namespace ClassicDefrag.Core;
 

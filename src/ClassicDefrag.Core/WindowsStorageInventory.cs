@@ -9,7 +9,6 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace ClassicDefrag.Core;
 

@@ -7,7 +7,6 @@
  */
 namespace ClassicDefrag.Core;
 
-using System.Collections.Frozen;
 using System.Diagnostics;
 
 public sealed class WorkerReplyOutbox : IAsyncDisposable
