@@ -31,13 +31,13 @@ internal static class MoveEligibility
         var path = file.Path.EndsWith("::$DATA", StringComparison.OrdinalIgnoreCase)
             ? file.Path[..^7] : file.Path;
         var name = Path.GetFileName(path);
-        var opt_out = attributes & LayoutAttributes & ~FileAttributes.SparseFile;
+        var optOut = attributes & LayoutAttributes & ~FileAttributes.SparseFile;
         if (name.Equals("pagefile.sys", StringComparison.OrdinalIgnoreCase) ||
             name.Equals("swapfile.sys", StringComparison.OrdinalIgnoreCase) ||
             name.Equals("hiberfil.sys", StringComparison.OrdinalIgnoreCase))
             reason = "Excluded by app: paging or hibernation file; live movement is not attempted.";
-        else if (opt_out != 0)
-            reason = "Excluded by app: " + opt_out + " attribute(s).";
+        else if (optOut != 0)
+            reason = "Excluded by app: " + optOut + " attribute(s).";
         else if (path.Length < 4 || path[1] != ':' || path[2] != '\\' || path[3..].Contains(':') ||
                  path.IndexOfAny(['*', '?', '"', '/', '\r', '\n', '\0']) >= 0 ||
                  path.Split('\\').Skip(1).Any(part => part.Length == 0 || part.StartsWith('$') ||
@@ -53,7 +53,7 @@ internal static class MoveEligibility
     internal static string LayoutReason(FileLayout file, FileAttributes attributes)
     {
         var reason = "";
-        long virtual_cluster = 0;
+        long virtualCluster = 0;
         var unit = (attributes & FileAttributes.SparseFile) != 0
             ? 16
             : 1;
@@ -67,8 +67,8 @@ internal static class MoveEligibility
             }
             // Extents must run contiguously in virtual clusters from zero and have positive
             // lengths; the last test keeps the running total from overflowing.
-            if (extent.VirtualCluster != virtual_cluster || extent.Length <= 0 ||
-                extent.Length > long.MaxValue - virtual_cluster)
+            if (extent.VirtualCluster != virtualCluster || extent.Length <= 0 ||
+                extent.Length > long.MaxValue - virtualCluster)
             {
                 reason = "Excluded by app: inconsistent allocation layout.";
                 break;
@@ -79,11 +79,11 @@ internal static class MoveEligibility
                          "16-cluster move units.";
                 break;
             }
-            virtual_cluster += extent.Length;
+            virtualCluster += extent.Length;
         }
         // Example: extents (0, 3) and (3, 5) total 8 clusters, which must equal AllocatedClusters;
         // an empty extent list totals 0 and is rejected.
-        if (reason.Length == 0 && (virtual_cluster == 0 || virtual_cluster != file.AllocatedClusters))
+        if (reason.Length == 0 && (virtualCluster == 0 || virtualCluster != file.AllocatedClusters))
             reason = "Excluded by app: no complete allocated layout to move.";
         return reason;
     }

@@ -10,18 +10,18 @@ internal static class MoveSampling
 {
     internal static MapCell[] Capture(byte[] bitmap, long start, long length, MapCell[]? before = null)
     {
-        const long factor = 16;
-        var outer = 1 + (length - 1) / factor;
+        const long maximumCells = 16;
+        var width = 1 + (length - 1) / maximumCells;
         var cells = new List<MapCell>();
         // The bound is written as start > bits - length so that adding start and length cannot
         // overflow.
         if (start < 0 || length <= 0 || start > bitmap.Length * 8L - length)
             throw new ArgumentOutOfRangeException(nameof(length));
-        for (long cell = start; cell < start + length; cell += outer)
+        for (long cell = start; cell < start + length; cell += width)
         {
-            var cell_length = Math.Min(outer, start + length - cell);
-            var allocated = ClusterMap.CountBits(bitmap, cell, cell_length);
-            cells.Add(new(cell, cell_length, allocated, 0, before != null &&
+            var cellLength = Math.Min(width, start + length - cell);
+            var allocated = ClusterMap.CountBits(bitmap, cell, cellLength);
+            cells.Add(new(cell, cellLength, allocated, 0, before != null &&
                 allocated != before[cells.Count].Allocated, 0, 0, 0));
         }
         return [.. cells];

@@ -53,8 +53,7 @@ public static class WindowsAnalysis
             EngineReport result = RunProcessAsync(start, approved.Drive, report, cancellation, console.RequestStop).GetAwaiter().GetResult();
             // Three explanatory rows are placed ahead of the tool's rows. They only appear in the
             // returned report and are never passed to the report callback.
-            EngineReport reviewed = result with { Operation = "retrim", Rows = [new("Operation", "Maintenance", "SSD retrim"), new("Operation", "File placement", "Retrim does not move files or consolidate free space."), new("Operation", "Result scope", "The reported completion is the maintenance command's result, not a flash-health check or measured speed improvement."), .. result.Rows] };
-            return reviewed;
+            return result with { Operation = "retrim", Rows = [new("Operation", "Maintenance", "SSD retrim"), new("Operation", "File placement", "Retrim does not move files or consolidate free space."), new("Operation", "Result scope", "The reported completion is the maintenance command's result, not a flash-health check or measured speed improvement."), .. result.Rows] };
         }
         finally { if (acquired) operation.ReleaseMutex(); }
     }

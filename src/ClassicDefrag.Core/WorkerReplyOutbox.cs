@@ -92,13 +92,13 @@ public sealed class WorkerReplyOutbox : IAsyncDisposable
         {
           // Performance replies get the total delivery time so far and the running count of
           // replaced replies.
-          WorkerReply deliered=item.Performance==null?item:item with
+          WorkerReply delivered=item.Performance==null?item:item with
           {
             Performance=item.Performance with
             {BackgroundDeliveryMs=deliveryMs,SupersededUpdates=replacedCount}
           };
           watch.Restart();
-          await deliver(deliered).ConfigureAwait(false);
+          await deliver(delivered).ConfigureAwait(false);
           deliveryMs+=watch.Elapsed.TotalMilliseconds;
         }
         if(complete)break;
