@@ -32,7 +32,7 @@ internal sealed class AllocationSummary
 
     public AllocationSummary(Core.MapSnapshot snapshot)
     {
-        var s = snapshot.Analysis;
+        var analysis = snapshot.Analysis;
         // Used space is the sum of each cell's allocated clusters, not a count stored on the
         // snapshot.
         var allocated = snapshot.Cells.Sum(cell => cell.Allocated);
@@ -48,25 +48,25 @@ internal sealed class AllocationSummary
         // The checks run in order, so a cancelled scan reads as cancelled even if it is also
         // incomplete, and a complete scan with any failure or conflict cluster is shown as
         // incomplete.
-        State = s is null ? "Not scanned"
-            : s.Cancelled ? "Cancelled · partial"
-            : !s.Complete ? "Scanning"
-            : s.Failures > 0 || s.ConflictClusters > 0 ? "Finished · incomplete"
+        State = analysis is null ? "Not scanned"
+            : analysis.Cancelled ? "Cancelled · partial"
+            : !analysis.Complete ? "Scanning"
+            : analysis.Failures > 0 || analysis.ConflictClusters > 0 ? "Finished · incomplete"
             : "Finished";
-        Files = s?.Files.ToString("N0") ?? "—";
-        Streams = s?.Streams.ToString("N0") ?? "—";
-        Multiple = s?.FragmentedStreams.ToString("N0") ?? "—";
+        Files = analysis?.Files.ToString("N0") ?? "—";
+        Streams = analysis?.Streams.ToString("N0") ?? "—";
+        Multiple = analysis?.FragmentedStreams.ToString("N0") ?? "—";
         // The zero check avoids dividing by zero on an empty volume; otherwise 750 identified of
         // 1,000 allocated clusters gives "75.0%".
-        Identified = s is null ? "—"
+        Identified = analysis is null ? "—"
             : allocated == 0 ? "No used space"
-            : $"{100.0 * s.IdentifiedClusters / allocated:N1}%";
-        Errors = s?.Failures.ToString("N0") ?? "—";
+            : $"{100.0 * analysis.IdentifiedClusters / allocated:N1}%";
+        Errors = analysis?.Failures.ToString("N0") ?? "—";
         Clusters = snapshot.TotalClusters.ToString("N0");
         ClusterBytes = snapshot.BytesPerCluster.ToString("N0");
-        Links = s?.DuplicateLinks.ToString("N0") ?? "—";
-        Reparse = s?.ReparsePoints.ToString("N0") ?? "—";
-        Conflicts = s?.ConflictClusters.ToString("N0") ?? "—";
-        Updated = s?.UpdatedAt.ToLocalTime().ToString("G") ?? "—";
+        Links = analysis?.DuplicateLinks.ToString("N0") ?? "—";
+        Reparse = analysis?.ReparsePoints.ToString("N0") ?? "—";
+        Conflicts = analysis?.ConflictClusters.ToString("N0") ?? "—";
+        Updated = analysis?.UpdatedAt.ToLocalTime().ToString("G") ?? "—";
     }
 }

@@ -44,7 +44,7 @@ internal static class ScheduleRunner
         var reportPath = ReportDirectory(id);
         var stopPath = ScheduleStore.SettingsPath(id) + ".stop";
         var disk = new NativeDisk();
-        MapSnapshot? after = null;
+        MapSnapshot? before = null;
         EngineReport? final = null;
         PerformanceSnapshot? performance = null;
         PackingProgress? packing = null;
@@ -56,7 +56,7 @@ internal static class ScheduleRunner
             if (reply.Performance is PerformanceSnapshot current) performance = current;
             if (reply.Packing is PackingProgress progress) packing = progress;
         };
-        var failure = 0;
+        var exitCode = 0;
         MaintenanceLease? lease = null;
         NativePreparation? prepared = null;
         ScheduleStore.RequireAdministrator();
@@ -108,7 +108,7 @@ internal static class ScheduleRunner
                     // NativeCompaction.Run or RetrimAsync is used.
                     prepared = await Task.Run(() => NativeCompaction.Prepare(settings.Drive, capture, operation.Token));
                     if (prepared.Volume.VolumeName != settings.Volume) throw new IOException("The scheduled volume changed during analysis. No moves started.");
-                    after = prepared.Snapshot;
+                    before = prepared.Snapshot;
                 }
                 else
                 {
@@ -116,15 +116,15 @@ internal static class ScheduleRunner
                     // The SSD map is read first and the plan is prepared again afterwards, so
                     // identity and TRIM support are confirmed as close as possible to the start of
                     // the task.
-                    after = await Task.Run(() => disk.Read(settings.Drive, "", capture, operation.Token, false, plan.Media));
+                    before = await Task.Run(() => disk.Read(settings.Drive, "", capture, operation.Token, false, plan.Media));
                     plan = await Task.Run(() => OptimizationPlanner.Prepare(settings.Drive, operation.Token));
                     if (plan.VolumeName != settings.Volume || MaintenancePolicy.For(plan.Media) != MaintenanceKind.Retrim)
                         throw new IOException("The SSD identity or maintenance support changed. No task started.");
                 }
-                // At this point after holds the before-maintenance snapshot. It is stored as
-                // Before and later passed to VerificationSummary as the baseline.
-                live.Publish(new WorkerReply("snapshot", "", null, after));
-                report = report with { Before = after, BeforeImage = Capture(after), Outcome = "Maintenance is running. Completion has not been recorded." };
+                // The before-maintenance snapshot is stored as Before and later passed to
+                // VerificationSummary as the baseline.
+                live.Publish(new WorkerReply("snapshot", "", null, before));
+                report = report with { Before = before, BeforeImage = Capture(before), Outcome = "Maintenance is running. Completion has not been recorded." };
                 report = report with { BeforeImageNote = report.BeforeImage is null ? "The before map image could not be captured." : "Scheduled run: drive map before maintenance; no desktop content." };
                 await SaveAsync(report, reportPath);
                 if (prepared is not null)
@@ -147,14 +147,14 @@ internal static class ScheduleRunner
                     throw new IOException("The volume changed before the final check. The result could not be verified.");
                 // The boolean argument is true only for HDD runs, and the read uses the media type
                 // from the latest plan.
-                var final0 = await Task.Run(() => disk.Read(settings.Drive, "", capture, operation.Token,
+                var after = await Task.Run(() => disk.Read(settings.Drive, "", capture, operation.Token,
                     kind == MaintenanceKind.Defragment, plan.Media));
-                live.Publish(new WorkerReply("snapshot", "", null, final0));
+                live.Publish(new WorkerReply("snapshot", "", null, after));
                 if (OptimizationPlanner.VolumeName(settings.Drive) != settings.Volume)
                     throw new IOException("The volume changed during the final check. The result could not be verified.");
                 if (kind == MaintenanceKind.Defragment)
                 {
-                    var verify = VerificationSummary.Build(after, final0, "", final);
+                    var verify = VerificationSummary.Build(before, after, "", final);
                     // The verification rows are appended after the engine rows, and the
                     // verification message replaces the outcome.
                     report = report with { Outcome = verify.Message, Rows = [.. final.Rows, .. verify.Rows] };
@@ -165,8 +165,8 @@ internal static class ScheduleRunner
                 }
                 // Any nonzero exit code, stop request or waiting stop gives 1. For example,
                 // ExitCode 0 with StopRequested true still returns 1.
-                failure = final.ExitCode == 0 && !final.StopRequested && !final.StoppedWaiting ? 0 : 1;
-                report = report with { After = final0, AfterImage = Capture(final0) };
+                exitCode = final.ExitCode == 0 && !final.StopRequested && !final.StoppedWaiting ? 0 : 1;
+                report = report with { After = after, AfterImage = Capture(after) };
                 report = report with { AfterImageNote = report.AfterImage is null ? "The after map image could not be captured." : "Scheduled run: drive map after the task; SSD optimization does not rearrange files." };
             }
             catch (OperationCanceledException)
@@ -174,12 +174,12 @@ internal static class ScheduleRunner
                 // When final is set, the engine finished and only the final check was interrupted,
                 // so the message says so.
                 report = report with { Outcome = final is null ? "Stopped by request. No completed result is claimed." : "Stopped by request. Maintenance ended, but its final check did not finish." };
-                failure = 2;
+                exitCode = 2;
             }
-            catch (Exception failure0)
+            catch (Exception error)
             {
-                report = report with { Outcome = "Not completed: " + failure0.Message };
-                failure = 1;
+                report = report with { Outcome = "Not completed: " + error.Message };
+                exitCode = 1;
             }
         }
         finally
@@ -206,7 +206,7 @@ internal static class ScheduleRunner
                 }
             }
         }
-        return failure;
+        return exitCode;
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ internal sealed record ScheduleSettings(
             !Enum.IsDefined(Frequency) || !Enum.IsDefined(Weekday) ||
             Hour is < 0 or > 23 || Minute is < 0 or > 59 ||
             MonthDay is < 0 or > 28 || AnchorMonth is < 1 or > 12) {
-            done("Choose a valid drive, frequency, day, and time. Monthly dates are 1–28 or Last day.");
+            Reject("Choose a valid drive, frequency, day, and time. Monthly dates are 1–28 or Last day.");
         }
     }
 
@@ -77,7 +77,7 @@ internal sealed record ScheduleSettings(
         var owner = new System.Security.Principal.SecurityIdentifier(ViewerSid);
         Validate();
         if (!owner.IsAccountSid() || !Path.IsPathFullyQualified(executable))
-            done("The schedule viewer requires a Windows user account and installed application path.");
+            Reject("The schedule viewer requires a Windows user account and installed application path.");
         // The task runs in the user's own interactive session with least privilege, at logon and
         // on unlock, and starts a parallel copy each time.
         return new XElement(task + "Task",
@@ -107,7 +107,7 @@ internal sealed record ScheduleSettings(
         // to 12.
         string[] months = "January February March April May June July August September October November December".Split(' ');
         Validate();
-        if (!Path.IsPathFullyQualified(executable)) done("The scheduler requires an installed application path.");
+        if (!Path.IsPathFullyQualified(executable)) Reject("The scheduler requires an installed application path.");
         if (Frequency == ScheduleFrequency.Daily) {
             trigger = new XElement(task + "ScheduleByDay", new XElement(task + "DaysInterval", 1));
         } else if (Frequency == ScheduleFrequency.Weekly) {
@@ -144,7 +144,7 @@ internal sealed record ScheduleSettings(
     /// Turns every validation failure into an InvalidDataException that carries a message for the
     /// user.
     /// </summary>
-    static void done(string text) => throw new InvalidDataException(text);
+    static void Reject(string text) => throw new InvalidDataException(text);
 }
 
 internal sealed record ScheduleTaskStatus(bool Exists, bool Enabled, bool Running, DateTime? NextRun) {

@@ -105,7 +105,7 @@ internal static class ScheduleStore
             UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden
         };
         var live = ScheduleLive.Read(id);
-        var saved = SettingsPath(id);
+        _ = SettingsPath(id);
         // When ScheduleLive reports a fresh, uncompleted run, the request goes straight to that
         // run and no elevated process is started.
         if (live is not null && !live.Completed && live.Fresh)
@@ -131,7 +131,7 @@ internal static class ScheduleStore
 
     internal static void Install(string payload)
     {
-        string? id = null;
+        string? viewerXml = null;
         RequireAdministrator();
         if (payload.Length > 8192)
             throw new InvalidDataException("Schedule settings are too large.");
@@ -149,10 +149,8 @@ internal static class ScheduleStore
         // saved for any drive.
         if (settings.Enabled && MaintenancePolicy.For(OptimizationPlanner.Prepare(settings.Drive).Media) == MaintenanceKind.Unavailable)
             throw new IOException("This drive does not support scheduled maintenance.");
-        var privateRoot = Root;
-        var scheduleDirectory = SettingsDirectory;
-        MaintenanceLease.EnsureProtectedDirectory(privateRoot);
-        MaintenanceLease.EnsureProtectedDirectory(scheduleDirectory);
+        MaintenanceLease.EnsureProtectedDirectory(Root);
+        MaintenanceLease.EnsureProtectedDirectory(SettingsDirectory);
         var executable = InstallRuntime();
         var settingsPath = SettingsPath(settings.Id);
         // The previous settings text is kept so the catch block can put it back.
@@ -167,9 +165,9 @@ internal static class ScheduleStore
             folder = service.GetFolder("\\").CreateFolder("ClassicDefrag", Security);
         }
         folder.SetSecurityDescriptor(Security, 0);
-        // Despite its name, id here holds the viewer task's existing XML, or stays null when there
-        // is no viewer task; the rollback uses it to choose between deleting and re-registering.
-        try { id = (string)folder.GetTask(viewerTask).Xml; }
+        // The viewer task's existing XML, or null when there is no viewer task; the rollback uses it
+        // to choose between deleting and re-registering.
+        try { viewerXml = (string)folder.GetTask(viewerTask).Xml; }
         catch (Exception ex) when (ex.HResult is unchecked((int)0x80070002) or unchecked((int)0x80070003)) { }
 
         // These first registrations come before the try, so if they throw, the settings file has
@@ -191,8 +189,8 @@ internal static class ScheduleStore
             {
                 // A failure while restoring the viewer task is only traced, so the settings file
                 // is still restored and the original exception is rethrown.
-                if (id is null) folder.DeleteTask(viewerTask, 0);
-                else folder.RegisterTask(viewerTask, id, 6, null, null, 3, Security);
+                if (viewerXml is null) folder.DeleteTask(viewerTask, 0);
+                else folder.RegisterTask(viewerTask, viewerXml, 6, null, null, 3, Security);
             }
             catch (Exception rollback)
             {
@@ -255,15 +253,15 @@ internal static class ScheduleStore
         MaintenanceLease.EnsureProtectedDirectory(runtimeRoot);
         var destination = Path.Combine(runtimeRoot, id);
         MaintenanceLease.EnsureProtectedDirectory(destination);
-        foreach (var source2 in files)
+        foreach (var file in files)
         {
-            var relative = Path.GetRelativePath(source, source2);
+            var relative = Path.GetRelativePath(source, file);
             var target = Path.Combine(destination, relative);
             MaintenanceLease.EnsureProtectedDirectory(Path.GetDirectoryName(target)!);
             // Files already present are not overwritten, but every target is hashed again, so a
             // reused folder with differing content throws instead of being run.
             if (!File.Exists(target))
-                File.Copy(source2, target, false);
+                File.Copy(file, target, false);
             if (Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(target))) != manifest[relative])
                 throw new IOException("Application files changed while preparing the scheduler. Close the app and try again.");
         }

@@ -185,7 +185,7 @@ public static class ThemeManager
     /// <summary>
     /// Role names the windows look up, each shown in one palette colour. A resource cannot follow a
     /// replaced one by itself, so Apply points every role at its palette's new brush, and
-    /// TranspositionColor at that brush's colour.
+    /// GlowColor at that brush's colour.
     /// </summary>
     static readonly Dictionary<string, string> Roles = new()
     {
@@ -264,7 +264,7 @@ public static class ThemeManager
         }
         foreach (var (role, name) in Roles)
             Application.Current.Resources[role] = Application.Current.Resources[name];
-        Application.Current.Resources["TranspositionColor"] = ((SolidColorBrush)Application.Current.Resources["Palette8AF5DE"]).Color;
+        Application.Current.Resources["GlowColor"] = ((SolidColorBrush)Application.Current.Resources["Palette8AF5DE"]).Color;
         // The icon file name is built from the enum name, so each theme needs an asset named
         // ClassicDefrag plus that name, such as ClassicDefragGold.ico.
         var icon = BitmapFrame.Create(new Uri("pack://application:,,,/ClassicDefrag;component/Assets/ClassicDefrag" + theme + ".ico"));
