@@ -51,7 +51,7 @@ public partial class MainWindow : Window
     /// "c:\" match; a null value means the probe ran but could not identify that drive.
     /// </summary>
     private readonly Dictionary<string, VolumeMediaInfo?> driveMedia = new(StringComparer.OrdinalIgnoreCase);
-    private readonly ReportJournal reportJournal;
+    private readonly ReportJournal? reportJournal;
     /// <summary>
     /// Report of the current or last local run; it is replaced, never mutated, through
     /// with-expressions.
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
         ReportJournal? journal = null)
     {
         this.connection = connection;
-        reportJournal = journal!;
+        reportJournal = journal;
         // Theme resources are ensured before the XAML loads, because its styles refer to theme
         // brushes by DynamicResource.
         ThemeManager.EnsureLoaded();
@@ -584,7 +584,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ObserveReport(WorkerReply reply)
     {
-        if (currentReport is not { Finished: false } report)
+        if (currentReport is not { Finished: false })
             return;
         currentReport = currentReport with
         {
@@ -927,7 +927,7 @@ public partial class MainWindow : Window
             // status line and the allocation tables; other phases use "snapshot". The tables
             // receive the snapshot directly only for the first snapshot of a new run.
             ShowReply(new WorkerReply(optimizationActive ? "engine-map" : "snapshot", "", null,
-                state.Snapshot, null, null, null, null, null, null, null));
+                state.Snapshot));
             if (runChanged)
                 UpdateAllocationTables(state.Snapshot);
             scheduledSnapshotVersion = state.SnapshotVersion;
@@ -935,8 +935,7 @@ public partial class MainWindow : Window
         if (state.Move is not null && scheduledMoveVersion != state.MoveVersion &&
             optimizationActive)
         {
-            ShowReply(new WorkerReply("move", "", null, null, null, null, null,
-                state.Move, null, null, null));
+            ShowReply(new WorkerReply("move", "", Move: state.Move));
             scheduledMoveVersion = state.MoveVersion;
         }
         if (state.Performance is not null)
@@ -945,7 +944,7 @@ public partial class MainWindow : Window
             RefreshPerformanceWindow();
         }
         if (state.Packing is not null && optimizationActive)
-            ShowReply(new WorkerReply("packing", "", null, null, null, null, null, null, null, null, state.Packing));
+            ShowReply(new WorkerReply("packing", "", Packing: state.Packing));
         if (state.Engine is not null)
         {
             lastEngineReport = state.Engine;
@@ -983,7 +982,7 @@ public partial class MainWindow : Window
         if (state.Completed)
         {
             if (state.Engine is not null)
-                ShowReply(new WorkerReply("engine-result", "", null, null, null, state.Engine, null, null, null, null, null));
+                ShowReply(new WorkerReply("engine-result", "", null, null, null, state.Engine));
             engineRows.Add(new ReportRow("Scheduled task", "Final outcome", state.Message));
             EngineHeading.Text = "Scheduled maintenance & verification";
             EngineState.Text = state.Message;

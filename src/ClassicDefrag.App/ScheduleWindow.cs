@@ -230,11 +230,11 @@ public partial class ScheduleWindow : Window
     void SetSaving(bool value)
     {
         saving = value;
-        ScheduleForm.IsEnabled = SaveButton.IsEnabled = value == false && choosing == false;
+        ScheduleForm.IsEnabled = SaveButton.IsEnabled = !value && !choosing;
         SaveButton.Visibility = choosing ? Visibility.Collapsed : Visibility.Visible;
-        CloseButton.IsEnabled = value == false;
-        TurnOnSaveButton.IsEnabled = SaveOffButton.IsEnabled = value == false;
-        StopTaskButton.IsEnabled = value == false && choosing == false && taskRunning;
+        CloseButton.IsEnabled = !value;
+        TurnOnSaveButton.IsEnabled = SaveOffButton.IsEnabled = !value;
+        StopTaskButton.IsEnabled = !value && !choosing && taskRunning;
     }
 
     /// <summary>
